@@ -354,9 +354,10 @@ namespace Telvovio.Par.Server
             {
                 case GStorageCheckType.DBIntegrity:
                     // Each select ends in WHERE, so the where builder must add at least one
-                    // condition. For DBIntegrity without dates or IxsUlo it adds none.
+                    // condition; this one keeps every counted row.
                     select = $"SELECT {(doCount ? "COUNT(ixs_ulo)" : "ixs_ulo")} FROM vas.wflsulo WHERE ";
                     where = new GWhereBuilder();
+                    where.Add("ixs_ulo IS NOT NULL");
                     AddWhereOnDate(where, config, "wflsulo", "dat_zmena");
                     break;
                 case GStorageCheckType.DeletedFiles:

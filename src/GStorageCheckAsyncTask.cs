@@ -76,12 +76,12 @@ namespace Telvovio.Par.Server
 
         private GStorageCheckConfig GetConfig(GStorageCheckAsyncInputDto Dto)
         {
-            var RETURN_ALL = true;
+            var RETURN_ALL = false;
             var RETURN_OK = false;
             var RETURN_ERR = false;
 
             // Each requested result kind sets its flag, and the flags are ORed into
-            // ReturnResultTypes below. An empty CheckResult array leaves only All set.
+            // ReturnResultTypes below. An empty CheckResult array sets none of them.
             for (var i = 0; i < Dto.CheckResult.Length; i++)
             {
                 if (Dto.CheckResult[i] == GResult.All)
