@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Telvovio.General;
 using Telvovio.Par.Interface;
@@ -8,9 +9,12 @@ namespace Telvovio.Par.Server.Tests
 {
     public class StorageCheckTests
     {
+        private readonly string m_Storage;
+
         public StorageCheckTests()
         {
             TestDb.Reset();
+            m_Storage = TestDb.Storage();
         }
 
         [Fact]
@@ -20,8 +24,76 @@ namespace Telvovio.Par.Server.Tests
 
             // 2000 rows at a fixed 3 ms each on one thread: 2000 * 0.003 / 0.8 = 7.5 s.
             TimeSpan estimate = new GStorageCheck().GetEstimatedTimeSec(new GStorageCheckConfig { Type = GStorageCheckType.DBIntegrity, MaxProcessingThreadCount = 1 });
-
             Assert.Equal(7.5, estimate.TotalSeconds, 3);
+
+            var reports = TestDb.RunTask("{\"Action\":\"EstimatedTime\",\"CheckType\":\"DBIntegrity\",\"CheckResult\":[\"All\"],\"NumThreadCountValue\":2,\"Date\":{}}");
+            Assert.Equal(2, reports.Single().Key);
+        }
+
+        [Fact]
+        public void DBIntegrityReportsBrokenKeysAttachmentsAndUnlinkedSignatures()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsixb (ixb) VALUES ('B1')");
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('U1', 100)");
+            TestDb.Sql("INSERT INTO vas.wflhixb (ixb, ixp, verze, ixs_ulo, typ_soub) VALUES ('B1', 'P1', 1, 'U1', 'pdf'), ('B9', 'P1', 1, 'U1', 'P7S')");
+            TestDb.Sql("INSERT INTO vas.wflsepx (ixb, ixp, aktivita, typ_elp) VALUES ('B1', 'P1', 100, 20), ('B1', 'P2', 100, 20)");
+            TestDb.Sql("INSERT INTO vas.wflspri (ixb, ixp, aktivita, s_ele) VALUES ('B1', 'P1', 500, 1)");
+
+            var items = TestDb.Check("DBIntegrity", "Error");
+
+            // B9 has no wflsixb row; B1/P2 has no wflspri row; B1/P1 differs in aktivita (both
+            // Err_Common, from wflsepx); the P7S of B9 is linked by no wflvixb row.
+            Assert.Equal(new[] { "B1 Err_Common", "B1 Err_Common", "B9 Err_Common", "B9 File_NotAllowed" }, items);
+        }
+
+        [Fact]
+        public void RegisteredFilesConfirmsStoredFilesOnEveryThreadCount()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('A1', 100), ('A2', 100), ('A3', 500), ('A4', 300)");
+            File.WriteAllText(Path.Combine(m_Storage, "A1.pdf"), "data");
+            File.WriteAllText(Path.Combine(m_Storage, "A3.pdf"), "");
+            File.WriteAllText(Path.Combine(m_Storage, "A4.pdf"), "data");
+
+            var expected = new[] { "A1 Ok", "A2 Err_Common", "A3 Err_Common" };
+            Assert.Equal(expected, TestDb.Check("RegisteredFiles", threads: 1));
+            Assert.Equal(expected, TestDb.Check("RegisteredFiles", threads: 3));
+        }
+
+        [Fact]
+        public void ResultKindFilterKeepsOnlyTheAskedKinds()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('A1', 100), ('A2', 100)");
+            File.WriteAllText(Path.Combine(m_Storage, "A1.pdf"), "data");
+
+            Assert.Equal(new[] { "A2 Err_Common" }, TestDb.Check("RegisteredFiles", "Error"));
+            Assert.Equal(new[] { "A1 Ok" }, TestDb.Check("RegisteredFiles", "Ok"));
+        }
+
+        [Fact]
+        public void SpareFilesReportsFilesWithoutAnActiveRow()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('A1', 100), ('X1', 300)");
+            Directory.CreateDirectory(Path.Combine(m_Storage, "sub"));
+            File.WriteAllText(Path.Combine(m_Storage, "A1.pdf"), "data");
+            File.WriteAllText(Path.Combine(m_Storage, "sub", "X1.pdf"), "data");
+            File.WriteAllText(Path.Combine(m_Storage, "ZZ.pdf"), "data");
+
+            Assert.Equal(new[] { "A1 Ok", "X1 File_NotAllowed", "ZZ File_NotAllowed" }, TestDb.Check("SpareFiles"));
+        }
+
+        [Fact]
+        public void DeletedFilesReportsFilesStillOnDiskWithinTheDates()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita, dat_del, typ_duv_del) VALUES ('D1', 900, '2026-02-01', 1), ('D2', 900, '2026-02-01', 2), " +
+                "('D3', 900, '2026-02-01', 1), ('D4', 900, '2026-05-01', 1), ('A1', 100, NULL, 0)");
+            TestDb.Sql("INSERT INTO vas.spitdel VALUES ('D3', 0)");
+            foreach (string ixsUlo in new[] { "D1", "D3", "D4", "A1" })
+            {
+                File.WriteAllText(Path.Combine(m_Storage, ixsUlo + ".pdf"), "data");
+            }
+
+            Assert.Equal(new[] { "D1 File_NotAllowed", "D2 Ok", "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles"));
+            Assert.Equal(new[] { "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles", date: "{\"start\":\"2026-04-01\",\"end\":\"2026-06-01\"}"));
         }
     }
 }

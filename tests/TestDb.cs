@@ -47,7 +47,13 @@ namespace Telvovio.Par.Server.Tests
             return reports;
         }
 
-        /// <summary>The items of the task's closing report (code 99), as id and result.</summary>
+        /// <summary>Runs a check through the task; its items as "id result", sorted.</summary>
+        public static List<string> Check(string checkType, string checkResult = "All", int threads = 2, string date = "{}")
+        {
+            return Items(RunTask($"{{\"Action\":\"Check\",\"CheckType\":\"{checkType}\",\"CheckResult\":[\"{checkResult}\"],\"NumThreadCountValue\":{threads},\"Date\":{date}}}"));
+        }
+
+        /// <summary>The items of the task's closing report (code 99), as "id result", sorted.</summary>
         public static List<string> Items(List<KeyValuePair<int, string>> reports)
         {
             return JsonConvert.DeserializeObject<List<GStorageCheckResultItem>>(reports.Single(report => report.Key == 99).Value)
