@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Telvovio.General;
 using Telvovio.Par.Interface;
 using Xunit;
@@ -94,6 +96,45 @@ namespace Telvovio.Par.Server.Tests
 
             Assert.Equal(new[] { "D1 File_NotAllowed", "D2 Ok", "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles"));
             Assert.Equal(new[] { "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles", date: "{\"start\":\"2026-04-01\",\"end\":\"2026-06-01\"}"));
+        }
+    
+        [Fact]
+        public void CancelledCheckEndsWithTheItemsCheckedSoFar()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) SELECT g::text, 100 FROM generate_series(1, 300) g");
+            GStorageCheckAsyncTask task = new GStorageCheckAsyncTask();
+            string items = null;
+            task.ProgressReported += (code, text) =>
+            {
+                if (code == 1)
+                {
+                    task.Cancel();
+                }
+                else
+                {
+                    items = text;
+                }
+            };
+
+            var input = new GStorageCheckAsyncInputDto { Action = GStorageCheckAction.Check, CheckType = GStorageCheckType.RegisteredFiles, CheckResult = new[] { GResult.All }, NumThreadCountValue = 1 };
+            Assert.True(task.Start(input).Result);
+
+            Assert.InRange(JsonConvert.DeserializeObject<List<GStorageCheckResultItem>>(items).Count, 1, 299);
+        }
+
+        [Fact]
+        public void ResumeChecksOnlyTheLinesNotRecordedAsChecked()
+        {
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('A1', 100), ('A2', 100), ('A3', 100), ('A4', 100)");
+            File.WriteAllText(Path.Combine(m_Storage, "A3.pdf"), "data");
+            string workingDirectory = Directory.CreateTempSubdirectory("par-resume").FullName;
+            File.WriteAllLines(Path.Combine(workingDirectory, "StorageCheck_RegisteredFiles_2601011200_1.txt"), new[] { "A1", "A2", "A3", "A4" });
+            File.WriteAllLines(Path.Combine(workingDirectory, "StorageCheck_RegisteredFiles_2601011200_1_checked.txt"), new[] { "A1|Err_Common", "A2|Err_Common" });
+
+            var config = new GStorageCheckConfig { Type = GStorageCheckType.RegisteredFiles, WorkingDirectory = workingDirectory, MaxProcessingThreadCount = 1, ReturnResultTypes = GResult.All };
+            var items = new GStorageCheck().ContinueInPreviousCheck(config).Items.Select(item => $"{item.SourceId} {item.Result}");
+
+            Assert.Equal(new[] { "A3 Ok", "A4 Err_Common" }, items.OrderBy(item => item));
         }
     }
 }
