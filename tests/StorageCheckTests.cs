@@ -97,7 +97,7 @@ namespace Telvovio.Par.Server.Tests
             Assert.Equal(new[] { "D1 File_NotAllowed", "D2 Ok", "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles"));
             Assert.Equal(new[] { "D4 File_NotAllowed" }, TestDb.Check("DeletedFiles", date: "{\"start\":\"2026-04-01\",\"end\":\"2026-06-01\"}"));
         }
-    
+
         [Fact]
         public void CancelledCheckEndsWithTheItemsCheckedSoFar()
         {
