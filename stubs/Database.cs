@@ -132,14 +132,19 @@ namespace Telvovio.Support.Database
             }
         }
 
-        /// <summary>The ? placeholders become positional parameters, bound only as far as the SQL has them.</summary>
+        /// <summary>
+        /// The ? placeholders become positional parameters, bound only as far as the SQL has them.
+        /// Strings lose their trailing spaces: SQL Server compares without them, and char values come
+        /// back padded.
+        /// </summary>
         private static NpgsqlCommand Command(NpgsqlConnection connection, string sql, IGDbType[] values)
         {
             int count = 0;
             NpgsqlCommand command = new NpgsqlCommand(GWhere.ReplacePlaceholders(sql, i => "$" + (++count)), connection);
             for (int i = 0; i < count; i++)
             {
-                command.Parameters.Add(new NpgsqlParameter { Value = values[i].DbValue });
+                object value = values[i].DbValue;
+                command.Parameters.Add(new NpgsqlParameter { Value = value is string text ? text.TrimEnd(' ') : value });
             }
             return command;
         }

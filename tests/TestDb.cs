@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Telvovio.General;
 using Telvovio.Par.Interface;
@@ -35,6 +39,27 @@ namespace Telvovio.Par.Server.Tests
             Sql("INSERT INTO vas.wflsdis VALUES ('srv1', 'disk1')");
             Sql("INSERT INTO vas.wflspth VALUES ('srv1', 'disk1', ?)", new GString(path));
             return path;
+        }
+
+        /// <summary>A stored version of a document's file: its wflsulo and wflhixb rows and the file.</summary>
+        public static void Store(string storage, string ixb, int verze, string ixsUlo, byte[] content, string datZmena = "LOCALTIMESTAMP")
+        {
+            Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES (?, 100)", new GString(ixsUlo));
+            Sql($"INSERT INTO vas.wflhixb (ixb, ixp, verze, ixs_ulo, dat_zmena) VALUES (?, '1', ?, ?, {datZmena})", new GString(ixb), new GInt32(verze), new GString(ixsUlo));
+            File.WriteAllBytes(Path.Combine(storage, ixsUlo + ".bin"), content);
+        }
+
+        /// <summary>Content signed as CMS SignedData by a new self-signed certificate.</summary>
+        public static byte[] Sign(byte[] content)
+        {
+            using (RSA key = RSA.Create(2048))
+            using (X509Certificate2 certificate = new CertificateRequest("CN=test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+            {
+                SignedCms signedCms = new SignedCms(new ContentInfo(content));
+                signedCms.ComputeSignature(new CmsSigner(certificate));
+                return signedCms.Encode();
+            }
         }
 
         /// <summary>Runs the task as the host does and returns its reports, code with text.</summary>
