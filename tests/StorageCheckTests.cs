@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Telvovio.General;
 using Telvovio.Par.Interface;
@@ -99,7 +100,7 @@ namespace Telvovio.Par.Server.Tests
         }
 
         [Fact]
-        public void CancelledCheckEndsWithTheItemsCheckedSoFar()
+        public async Task CancelledCheckEndsWithTheItemsCheckedSoFar()
         {
             TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) SELECT g::text, 100 FROM generate_series(1, 300) g");
             GStorageCheckAsyncTask task = new GStorageCheckAsyncTask();
@@ -117,7 +118,7 @@ namespace Telvovio.Par.Server.Tests
             };
 
             var input = new GStorageCheckAsyncInputDto { Action = GStorageCheckAction.Check, CheckType = GStorageCheckType.RegisteredFiles, CheckResult = new[] { GResult.All }, NumThreadCountValue = 1 };
-            Assert.True(task.Start(input).Result);
+            Assert.True(await task.Start(input));
 
             Assert.InRange(JsonConvert.DeserializeObject<List<GStorageCheckResultItem>>(items).Count, 1, 299);
         }
