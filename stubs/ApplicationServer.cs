@@ -5,6 +5,7 @@ using System;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
+using Telvovio.General.ApplicationInterface;
 using Telvovio.Support.Database;
 
 namespace Telvovio.General.ApplicationServer
@@ -82,7 +83,7 @@ namespace Telvovio.General.ApplicationServer
     public abstract class GAsyncTaskServer<TIn, TOut>
     {
         private readonly CancellationTokenSource m_Cancellation = new CancellationTokenSource();
-        private Telvovio.General.ApplicationInterface.GAsyncProgressDto m_LastProgress;
+        private GAsyncProgressDto m_LastProgress;
 
         public abstract bool IsCancellable { get; }
 
@@ -96,11 +97,11 @@ namespace Telvovio.General.ApplicationServer
             get { return m_Cancellation.Token; }
         }
 
-        protected abstract TOut RunAsync(TIn input, Telvovio.General.ApplicationInterface.GAsyncProgressDto lastProgress);
+        protected abstract TOut RunAsync(TIn input, GAsyncProgressDto lastProgress);
 
         protected void ReportProgress(int code, string text)
         {
-            m_LastProgress = new Telvovio.General.ApplicationInterface.GAsyncProgressDto { Code = code, Text = text };
+            m_LastProgress = new GAsyncProgressDto { Code = code, Text = text };
             ProgressReported?.Invoke(code, text);
         }
 

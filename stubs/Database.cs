@@ -27,7 +27,6 @@ namespace Telvovio.Support.Database
         private NpgsqlConnection m_ReaderConnection;
         private NpgsqlDataReader m_Reader;
         private string m_PreparedSql;
-        private IGDbType[] m_PreparedValues;
 
         public int SelectCount(string sql)
         {
@@ -92,10 +91,9 @@ namespace Telvovio.Support.Database
             });
         }
 
-        public void SelectPrepare(string sql, IGDbType[] values = null)
+        public void SelectPrepare(string sql)
         {
             m_PreparedSql = sql;
-            m_PreparedValues = values;
         }
 
         public bool SelectOpen()
@@ -103,7 +101,7 @@ namespace Telvovio.Support.Database
             CloseReader();
             m_ReaderConnection = new NpgsqlConnection(GDatabase.ConnectionString);
             m_ReaderConnection.Open();
-            m_Reader = Command(m_ReaderConnection, m_PreparedSql, m_PreparedValues).ExecuteReader();
+            m_Reader = Command(m_ReaderConnection, m_PreparedSql, null).ExecuteReader();
             return true;
         }
 
