@@ -80,17 +80,12 @@ namespace Telvovio.Wfl.Server
         /// </summary>
         public void VerifySignaturesOfFile(GWflSignVerifyConfig config)
         {
-            string sql = "SELECT ixs_ulo FROM vas.wflhixb WHERE ixb = ?";
-            List<IGDbType> values = new List<IGDbType> { config.Ixb };
+            string sql = "SELECT ixs_ulo FROM vas.wflhixb WHERE ixb = ? AND (verze = ? OR ? = -1)";
+            List<IGDbType> values = new List<IGDbType> { config.Ixb, config.Verze, config.Verze };
             if (!config.Ixp.IsNullOrEmpty)
             {
                 sql += " AND ixp = ?";
                 values.Add(config.Ixp);
-            }
-            if (config.Verze.BaseValue != -1)
-            {
-                sql += " AND verze = ?";
-                values.Add(config.Verze);
             }
             GString ixsUlo = GString.Null;
             Database.SQL.SelectImmediate(sql + " ORDER BY verze DESC LIMIT 1", values.ToArray(), new IGDbType[] { ixsUlo });
