@@ -13,7 +13,7 @@ namespace Telvovio.General
     {
         public static string GetResourceText(int id, params object[] args)
         {
-            return args.Length == 0 ? $"[{id}]" : $"[{id}] {String.Join(" | ", args)}";
+            return args.Length == 0 ? $"[{id}]" : $"[{id}] {String.Join(", ", args)}";
         }
     }
 
