@@ -30,8 +30,8 @@ namespace Telvovio.Par.Server
                 }
 
                 GString ixsUlo = GString.Null;
-                Database.SQL.SelectImmediate("SELECT ixs_ulo FROM vas.wflhixb WHERE ixb = ? AND (verze = ? OR ? = -1) ORDER BY verze DESC LIMIT 1",
-                    new IGDbType[] { ixb, verze, verze }, new IGDbType[] { ixsUlo });
+                Database.SQL.SelectImmediate("SELECT ixs_ulo FROM vas.wflhixb WHERE ixb = ? AND verze = (SELECT MAX(verze) FROM vas.wflhixb WHERE ixb = ? AND (verze = ? OR ? = -1))",
+                    new IGDbType[] { ixb, ixb, verze, verze }, new IGDbType[] { ixsUlo });
 
                 // Signatura je hex úvodních bajtů, nejvýše 32 bajtů (varchar(64))
                 string hlavicka;
@@ -77,7 +77,8 @@ namespace Telvovio.Par.Server
                 }
 
                 SeznamDokumentuPar.OvereniPo24hDataTable seznam = new SeznamDokumentuPar.OvereniPo24hDataTable();
-                FillDataTable(seznam, "SELECT ixb, ixp, ixs_ulo AS ixs_ulo_orig FROM vas.wflhixb WHERE s_overeno_zud = 0 AND dat_zmena <= LOCALTIMESTAMP - INTERVAL '24 hours'");
+                FillDataTable(seznam, "SELECT ixb, ixp, ixs_ulo AS ixs_ulo_orig FROM vas.wflhixb WHERE s_overeno_zud = 0 AND dat_zmena <= ?",
+                    new GDateTime(GetServerDateTime().AddHours(-24)));
                 return seznam;
             }
             finally
