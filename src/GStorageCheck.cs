@@ -1159,10 +1159,12 @@ namespace Telvovio.Par.Server
 
                         if (config.IxsUlo != null && !config.IxsUlo.IsNullOrEmpty)
                         {
-                            // The filter is on an unqualified ixs_ulo, so it only works for source
-                            // tables where that name resolves; a failing query is caught below and
-                            // reported as a result item for that table.
-                            select.Where(new GWhere("ixs_ulo", OperatorEnum.EqualOp, config.IxsUlo));
+                            // When ixs_ulo keys are compared, the compared table has an ixs_ulo
+                            // too, so the filter is on the source column. Otherwise it is on an
+                            // unqualified ixs_ulo, so it only works for source tables where that
+                            // name resolves; a failing query is caught below and reported as a
+                            // result item for that table.
+                            select.Where(new GWhere(colToCompare == "ixs_ulo" ? SourceId : "ixs_ulo", OperatorEnum.EqualOp, config.IxsUlo));
                         }
 
 

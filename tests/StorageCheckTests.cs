@@ -47,6 +47,12 @@ namespace Telvovio.Par.Server.Tests
             // B9 has no wflsixb row; B1/P2 has no wflspri row; B1/P1 differs in aktivita (both
             // Err_Common, from wflsepx); the P7S of B9 is linked by no wflvixb row.
             Assert.Equal(new[] { "B1 Err_Common", "B1 Err_Common", "B9 Err_Common", "B9 File_NotAllowed" }, items);
+
+            // Narrowed to one stored file, the ixs_ulo keys are compared too: U2 has no wflsulo row.
+            TestDb.Sql("INSERT INTO vas.wflhixb (ixb, ixp, verze, ixs_ulo) VALUES ('B1', 'P1', 2, 'U2')");
+            var narrowed = new GStorageCheck().CheckStorage(new GStorageCheckConfig { Type = GStorageCheckType.DBIntegrity, IxsUlo = new GString("U2"), ReturnResultTypes = GResult.Error }).Items;
+            Assert.Equal(new[] { "U2 wflhixb wflsulo" }, narrowed.Where(item => item.SearchedTableName == "wflsulo" || item.SearchedTableName == "wflhixb")
+                .Select(item => $"{item.SourceId.BaseValueTrimmed} {item.SourceTableName} {item.SearchedTableName}"));
         }
 
         [Fact]
