@@ -633,8 +633,8 @@ namespace Telvovio.Par.Server
         private void WriteLinesToFile(Dictionary<string, int> files, int fileIndex, List<string> lines)
         {
             // Lines are joined into one text and written under the shared lock as a single
-            // WriteLine.
-            LockedWritting(files.ElementAt(fileIndex).Key, string.Join(Environment.NewLine, lines));
+            // WriteLine, always to the data file itself, which is the one ProcessFile reads.
+            LockedWritting(files.ElementAt(fileIndex).Key, string.Join(Environment.NewLine, lines), false);
         }
 
         /// <summary>
@@ -988,7 +988,7 @@ namespace Telvovio.Par.Server
         /// <summary>
         /// <para lang="cs">Zamknutý zápis text do souboru přes <see cref="ReadWriteLock"/></para>
         /// </summary>
-        private static void LockedWritting(string filePath, string text)
+        private static void LockedWritting(string filePath, string text, bool useNumberedFile = true)
         {
             try
             {
@@ -999,7 +999,7 @@ namespace Telvovio.Par.Server
                 {
                     // CheckFilePath is called inside the lock, so the choice of which rolled file
                     // to use and the append happen as one step.
-                    using (StreamWriter sw = System.IO.File.AppendText(CheckFilePath(filePath)))
+                    using (StreamWriter sw = System.IO.File.AppendText(useNumberedFile ? CheckFilePath(filePath) : filePath))
                     {
                         sw.WriteLine(text);
                         sw.Close();

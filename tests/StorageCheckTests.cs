@@ -143,5 +143,20 @@ namespace Telvovio.Par.Server.Tests
 
             Assert.Equal(new[] { "A3 Ok", "A4 Err_Common" }, items.OrderBy(item => item));
         }
+
+        [Fact]
+        public void RegisteredFilesFetchesEveryRowOfALargeCheckToTheDataFileItReads()
+        {
+            // 800000 ids of 12 characters a line make a data file of over ten megabytes.
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) SELECT g::text, 100 FROM generate_series(1, 800000) g");
+            string workingDirectory = Directory.CreateTempSubdirectory("par-large").FullName;
+
+            // Cancelled at its first line, once the rows are in the data file.
+            var config = new GStorageCheckConfig { Type = GStorageCheckType.RegisteredFiles, WorkingDirectory = workingDirectory, MaxProcessingThreadCount = 1, ReturnResultTypes = GResult.All, ProgressInfoDelegate = (progress, info) => true };
+            new GStorageCheck().CheckStorage(config);
+
+            Assert.Equal(800000, File.ReadLines(Directory.GetFiles(workingDirectory).Single()).Count());
+            Directory.Delete(workingDirectory, true);
+        }
     }
 }
