@@ -497,9 +497,9 @@ namespace Telvovio.Par.Server
         {
             GStorageCheckResult l_Result = new GStorageCheckResult(config.Type);
             List<Task> taskList = new List<Task>();
-            // One task is started per configured thread, and each task takes the file at the same
-            // position in the dictionary.
-            for (int i = 0; i < config.MaxProcessingThreadCount; i++)
+            // One task is started per data file. A fresh run writes one file per configured
+            // thread; a resume takes every data file it found.
+            for (int i = 0; i < files.Count; i++)
             {
                 KeyValuePair<string, int> l_File = files.ElementAt(i);
 

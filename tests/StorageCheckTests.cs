@@ -145,6 +145,23 @@ namespace Telvovio.Par.Server.Tests
         }
 
         [Fact]
+        public void ResumeChecksTheDataFilesOfEveryRunOnAnyThreadCount()
+        {
+            File.WriteAllText(Path.Combine(m_Storage, "A3.pdf"), "data");
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) VALUES ('A3', 100)");
+            foreach (int threads in new[] { 1, 3 })
+            {
+                string workingDirectory = Directory.CreateTempSubdirectory("par-resume").FullName;
+                File.WriteAllLines(Path.Combine(workingDirectory, "StorageCheck_RegisteredFiles_2601011200_1.txt"), new[] { "A3" });
+                File.WriteAllLines(Path.Combine(workingDirectory, "StorageCheck_RegisteredFiles_2601021200_1.txt"), new[] { "A4" });
+
+                var config = new GStorageCheckConfig { Type = GStorageCheckType.RegisteredFiles, WorkingDirectory = workingDirectory, MaxProcessingThreadCount = threads, ReturnResultTypes = GResult.All };
+                var items = new GStorageCheck().ContinueInPreviousCheck(config).Items.Select(item => $"{item.SourceId} {item.Result}");
+                Assert.Equal(new[] { "A3 Ok", "A4 Err_Common" }, items.OrderBy(item => item));
+            }
+        }
+
+        [Fact]
         public void RegisteredFilesFetchesEveryRowOfALargeCheckToTheDataFileItReads()
         {
             // 800000 ids of 12 characters a line make a data file of over ten megabytes.
