@@ -136,6 +136,9 @@ namespace Telvovio.Par.Server
                             //Všechny řádky nezkontrolované ze souboru byli zapsány tedy původní již můžeme dále nepotřebný smazat
                             File.Delete(FilePath);
                             File.Move(TempFilePath, FilePath);
+                            // The data file now holds only the unchecked lines, so its checked
+                            // lines are counted again from zero.
+                            File.Delete(FilePathChecked);
                             FileLines.Add(FilePath, lintoken);
                         }
 
@@ -547,6 +550,9 @@ namespace Telvovio.Par.Server
                 using (File.Create(FileName))
                 {
                 }
+                // A run started in the same minute leaves a checked file of this name, whose lines
+                // are not of the new data file.
+                File.Delete(Path.ChangeExtension(FileName, null) + "_checked.txt");
             }
 
             // Rounds up and adds one spare row per file, so the rows always fit in

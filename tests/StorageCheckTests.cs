@@ -142,6 +142,26 @@ namespace Telvovio.Par.Server.Tests
             var items = new GStorageCheck().ContinueInPreviousCheck(config).Items.Select(item => $"{item.SourceId} {item.Result}");
 
             Assert.Equal(new[] { "A3 Ok", "A4 Err_Common" }, items.OrderBy(item => item));
+
+            // A resume stopped after 60 of its 90 lines, resumed once more: the other 30 are checked.
+            config.WorkingDirectory = Directory.CreateTempSubdirectory("par-resume").FullName;
+            File.WriteAllLines(Path.Combine(config.WorkingDirectory, "StorageCheck_RegisteredFiles_2601011200_1.txt"), Enumerable.Range(1, 100).Select(i => $"R{i}"));
+            File.WriteAllLines(Path.Combine(config.WorkingDirectory, "StorageCheck_RegisteredFiles_2601011200_1_checked.txt"), Enumerable.Range(1, 10).Select(i => $"R{i}|Err_Common"));
+            int calls = 0;
+            config.ProgressInfoDelegate = (progress, info) => ++calls > 60;
+            new GStorageCheck().ContinueInPreviousCheck(config);
+            config.ProgressInfoDelegate = null;
+            Assert.Equal(30, new GStorageCheck().ContinueInPreviousCheck(config).Items.Count());
+
+            // Two runs of the 104 rows in one minute, the second stopped after 60 lines: the other 44 are resumed.
+            TestDb.Sql("INSERT INTO vas.wflsulo (ixs_ulo, aktivita) SELECT 'R' || g, 100 FROM generate_series(1, 100) g");
+            config.WorkingDirectory = Directory.CreateTempSubdirectory("par-resume").FullName;
+            new GStorageCheck().CheckStorage(config);
+            calls = 0;
+            config.ProgressInfoDelegate = (progress, info) => ++calls > 60;
+            new GStorageCheck().CheckStorage(config);
+            config.ProgressInfoDelegate = null;
+            Assert.Equal(44, new GStorageCheck().ContinueInPreviousCheck(config).Items.Count());
         }
 
         [Fact]
